@@ -1,13 +1,17 @@
-// Stand-in for the Kactus application server: answers IKNmSapicWCF over net.tcp (.NET Message Framing, binary session encoding) on 127.0.0.1, computing each answer from the call's input.
+// Stand-in for the Kactus application server: answers IKNmSapicWCF over net.tcp (.NET Message Framing, TLS upgrade, binary session encoding) on 127.0.0.1, computing each answer from the call's input.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Threading;
@@ -20,6 +24,7 @@ namespace KactusAppServer
     {
         private const string Ns = "http://kactus";
         private static readonly ConcurrentDictionary<string, object> g_proveedores = new ConcurrentDictionary<string, object>();
+        private static readonly X509Certificate2 g_certificado = ServidorKactus.Certificado();
         private readonly Dictionary<string, string> usuarios = new Dictionary<string, string>();
         private readonly ConcurrentDictionary<TcpClient, bool> conexiones = new ConcurrentDictionary<TcpClient, bool>();
         private readonly BufferManager buffers = BufferManager.CreateBufferManager(0, int.MaxValue);
@@ -82,7 +87,7 @@ namespace KactusAppServer
             var encoder = new BinaryMessageEncodingBindingElement().CreateMessageEncoderFactory().CreateSessionEncoder();
             try
             {
-                var stream = cliente.GetStream();
+                Stream stream = cliente.GetStream();
                 while (true)
                 {
                     int registro = stream.ReadByte();
@@ -97,6 +102,14 @@ namespace KactusAppServer
                     else if (registro == 0x02)
                     {
                         stream.ReadExactly(new byte[this.LeerTamano(stream)]);
+                    }
+                    else if (registro == 0x09)
+                    {
+                        stream.ReadExactly(new byte[this.LeerTamano(stream)]);
+                        stream.WriteByte(0x0A);
+                        var ssl = new SslStream(stream);
+                        ssl.AuthenticateAsServer(g_certificado);
+                        stream = ssl;
                     }
                     else if (registro == 0x0C)
                     {
@@ -133,6 +146,9 @@ namespace KactusAppServer
             catch (IOException)
             {
             }
+            catch (AuthenticationException)
+            {
+            }
             catch (ObjectDisposedException)
             {
             }
@@ -140,6 +156,36 @@ namespace KactusAppServer
             {
                 this.conexiones.TryRemove(cliente, out _);
                 cliente.Close();
+            }
+        }
+
+        // The certificate for localhost and 127.0.0.1, made once and kept in the current user's My store, and trusted in its Root store so that the client on this machine accepts it.
+        private static X509Certificate2 Certificado()
+        {
+            using (var almacen = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+            {
+                almacen.Open(OpenFlags.ReadWrite);
+                foreach (var existente in almacen.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, "CN=KactusAppServer", true))
+                {
+                    if (existente.HasPrivateKey)
+                    {
+                        return existente;
+                    }
+                }
+                var nombres = new SubjectAlternativeNameBuilder();
+                nombres.AddDnsName("localhost");
+                nombres.AddDnsName("127.0.0.1");
+                nombres.AddIpAddress(IPAddress.Loopback);
+                var solicitud = new CertificateRequest("CN=KactusAppServer", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                solicitud.CertificateExtensions.Add(nombres.Build());
+                var certificado = solicitud.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(5));
+                almacen.Add(certificado);
+                using (var raiz = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+                {
+                    raiz.Open(OpenFlags.ReadWrite);
+                    raiz.Add(X509CertificateLoader.LoadCertificate(certificado.RawData));
+                }
+                return certificado;
             }
         }
 

@@ -1,5 +1,10 @@
 using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading.Tasks;
 using KactusAppServer;
 using KNmSapicBD;
 using Xunit;
@@ -40,9 +45,29 @@ namespace KNmSapicBD.Tests
             this.servidor = new ServidorKactus(this.servidor.Puerto, pUsuarios.Length == 0 ? new[] { "ana:secreto" } : pUsuarios);
         }
 
+        // Goes through a relay that keeps what the client sends: the password must not travel in clear.
         [Fact]
         public void ProgramLogin_UsuarioValidoEntraYClaveErradaNo()
         {
+            var relevo = new TcpListener(IPAddress.Loopback, 0);
+            relevo.Start();
+            this.sapic.Set_Appserver("127.0.0.1", ((IPEndPoint)relevo.LocalEndpoint).Port.ToString());
+            var enviado = new MemoryStream();
+            Task.Run(() =>
+            {
+                using (var cliente = relevo.AcceptTcpClient())
+                using (var servidor = new TcpClient("127.0.0.1", this.servidor.Puerto))
+                {
+                    servidor.GetStream().CopyToAsync(cliente.GetStream());
+                    var bloque = new byte[4096];
+                    int leidos;
+                    while ((leidos = cliente.GetStream().Read(bloque)) > 0)
+                    {
+                        enviado.Write(bloque, 0, leidos);
+                        servidor.GetStream().Write(bloque, 0, leidos);
+                    }
+                }
+            });
             object datosout;
             string txtError;
             Assert.Equal(1, this.Login("mala", out datosout, out txtError));
@@ -51,6 +76,8 @@ namespace KNmSapicBD.Tests
             Assert.Equal(0, this.Login("secreto", out datosout, out txtError));
             Assert.Equal(new object[] { "ana" }, (object[])datosout);
             Assert.Equal("", txtError);
+            relevo.Stop();
+            Assert.DoesNotContain("secreto", Encoding.UTF8.GetString(enviado.ToArray()));
         }
 
         [Fact]
