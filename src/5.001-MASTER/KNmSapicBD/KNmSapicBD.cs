@@ -30,15 +30,11 @@ namespace KNmSapicBD
             try
             {
                 result = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                bool flag = result == null;
-                object result2;
-                if (flag)
+                if (result == null)
                 {
-                    result2 = DBNull.Value;
-                    return result2;
+                    return DBNull.Value;
                 }
-                result2 = result;
-                return result2;
+                return result;
             }
             catch (FaultException ex)
             {
@@ -48,30 +44,21 @@ namespace KNmSapicBD
             {
                 this.InicializaServer();
                 result = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                bool flag2 = result == null;
-                object result2;
-                if (flag2)
+                if (result == null)
                 {
-                    result2 = DBNull.Value;
-                    return result2;
+                    return DBNull.Value;
                 }
-                result2 = result;
-                return result2;
+                return result;
             }
             catch (TimeoutException)
             {
                 this.InicializaServer();
                 result = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                bool flag3 = result == null;
-                object result2;
-                if (flag3)
+                if (result == null)
                 {
-                    result2 = DBNull.Value;
-                    return result2;
+                    return DBNull.Value;
                 }
-                
-                result2 = result;
-                return result2;
+                return result;
             }
             catch (Exception ex2)
             {
@@ -81,13 +68,11 @@ namespace KNmSapicBD
 
         public object AS_GetRecords(string ProviderName, int Count, out int RecsOut, int Options, string CommandText, ref object Params, ref object OwnerData)
         {
-            bool flag = CommandText == null;
-            if (flag)
+            if (CommandText == null)
             {
                 CommandText = "";
             }
-            bool flag2 = Params is System.DBNull;
-            if (flag2)
+            if (Params is DBNull)
             {
                 Params = "";
             }
@@ -512,8 +497,7 @@ namespace KNmSapicBD
         private void InicializaServer()
         {
             this.Set_Appserver(this.g_valueA, this.g_valueB);
-            bool flag = this.ProgramLogin(this.g_data_in, out this.g_data_out, out this.g_Txterror) == 1;
-            if (flag)
+            if (this.ProgramLogin(this.g_data_in, out this.g_data_out, out this.g_Txterror) == 1)
             {
                 throw new COMException(this.g_Txterror);
             }
@@ -531,11 +515,9 @@ namespace KNmSapicBD
         }
         public void Dispose()
         {
-            bool flag = this.com != null;
-            if (flag)
+            if (this.com != null)
             {
-                bool flag2 = ((IClientChannel)this.com).State == CommunicationState.Faulted;
-                if (flag2)
+                if (((IClientChannel)this.com).State == CommunicationState.Faulted)
                 {
                     ((IClientChannel)this.com).Abort();
                 }
