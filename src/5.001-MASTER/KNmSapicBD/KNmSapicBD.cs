@@ -1,7 +1,6 @@
 using Midas;
 using System;
 using System.ServiceModel;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using KactusDiscovery;
 
@@ -77,7 +76,7 @@ namespace KNmSapicBD
                 Params = "";
             }
             object[] array;
-            if (Params is object[] && !(Params is DBNull))  
+            if (Params is object[])
             {
                 array = (object[])Params;
             }
