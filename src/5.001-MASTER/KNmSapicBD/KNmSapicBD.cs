@@ -261,9 +261,9 @@ namespace KNmSapicBD
             try
             {
                 this.g_data_in = p_data_in;
-                var pFormsPostData = (object[])p_data_in;
+                var Datasin = (object[])p_data_in;
                 object[] datasout;
-                result = this.com.ProgramLogin(pFormsPostData, out datasout, out p_txtError);
+                result = this.com.ProgramLogin(Datasin, out datasout, out p_txtError);
                 p_data_out = datasout;
             }
             catch (FaultException ex)
